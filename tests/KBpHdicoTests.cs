@@ -60,6 +60,17 @@ namespace KBpHdicoBD.Tests
             return client;
         }
 
+        private KBpHdico[] ConnectAndRestart(int count, string password)
+        {
+            var clients = new KBpHdico[count];
+            for (int i = 0; i < count; i++)
+            {
+                clients[i] = Connect();
+            }
+            Restart(password);
+            return clients;
+        }
+
         private static object[] Sql(KBpHdico client, params object[] statement)
         {
             object rows;
@@ -242,12 +253,7 @@ namespace KBpHdicoBD.Tests
         [Fact]
         public void LostSessionLogsInAgainAndRetries()
         {
-            var clients = new KBpHdico[7];
-            for (int i = 0; i < clients.Length; i++)
-            {
-                clients[i] = Connect();
-            }
-            Restart("secreto");
+            var clients = ConnectAndRestart(7, "secreto");
             WithClients(Connect());
 
             int count;
@@ -264,20 +270,14 @@ namespace KBpHdicoBD.Tests
         [Fact]
         public void LostSessionWithALoginRefusedIsAComError()
         {
-            var client = Connect();
-            Restart("nueva");
+            var client = ConnectAndRestart(1, "nueva")[0];
             Assert.Equal("Usuario o clave incorrectos", Assert.Throws<COMException>(() => client.AS_GetProviderNames()).Message);
         }
 
         [Fact]
         public void LostSessionWithoutRetryReportsInactivity()
         {
-            var clients = new KBpHdico[7];
-            for (int i = 0; i < clients.Length; i++)
-            {
-                clients[i] = Connect();
-            }
-            Restart("secreto");
+            var clients = ConnectAndRestart(7, "secreto");
 
             object data;
             Assert.Contains(Inactivity, Assert.Throws<COMException>(() => clients[0].Generic(new object[0], out data)).Message);
@@ -298,8 +298,7 @@ namespace KBpHdicoBD.Tests
             client.Dispose();
             Assert.Equal(CommunicationState.Closed, ((IClientChannel)com.GetValue(client)).State);
 
-            client = Connect();
-            Restart("secreto");
+            client = ConnectAndRestart(1, "secreto")[0];
             object data;
             Assert.Throws<COMException>(() => client.Generic(new object[0], out data));
             Assert.Equal(CommunicationState.Faulted, ((IClientChannel)com.GetValue(client)).State);

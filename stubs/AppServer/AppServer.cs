@@ -103,12 +103,16 @@ namespace AppServerStub
             return "\"" + providerName.Replace("\"", "\"\"") + "\"";
         }
 
+        private static string Marks(object[] values)
+        {
+            return string.Join(",", Array.ConvertAll(values, v => "?"));
+        }
+
         private object[] RowsByKey(string providerName, object[] keys)
         {
             CheckLogin();
-            string first = Table((string)AS_GetParams(providerName)[0]);
-            string marks = string.Join(",", Array.ConvertAll(keys, k => "?"));
-            return Query("SELECT * FROM " + Table(providerName) + " WHERE " + first + " IN (" + marks + ")", -1, keys);
+            string first = Table((string)Columns(providerName)[0]);
+            return Query("SELECT * FROM " + Table(providerName) + " WHERE " + first + " IN (" + Marks(keys) + ")", -1, keys);
         }
 
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
@@ -117,10 +121,9 @@ namespace AppServerStub
             var errors = new List<object>();
             foreach (object[] row in (object[])Delta)
             {
-                string marks = string.Join(",", Array.ConvertAll(row, v => "?"));
                 try
                 {
-                    Execute("INSERT INTO " + Table(ProviderName) + " VALUES (" + marks + ")", row);
+                    Execute("INSERT INTO " + Table(ProviderName) + " VALUES (" + Marks(row) + ")", row);
                 }
                 catch (SqliteException ex)
                 {
@@ -153,13 +156,13 @@ namespace AppServerStub
 
         public object AS_GetParams(string ProviderName, ref object OwnerData)
         {
-            return AS_GetParams(ProviderName);
+            CheckLogin();
+            return Columns(ProviderName);
         }
 
-        private object[] AS_GetParams(string ProviderName)
+        private static object[] Columns(string providerName)
         {
-            CheckLogin();
-            return Array.ConvertAll(Query("PRAGMA table_info(" + Table(ProviderName) + ")", -1), row => ((object[])row)[1]);
+            return Array.ConvertAll(Query("PRAGMA table_info(" + Table(providerName) + ")", -1), row => ((object[])row)[1]);
         }
 
         public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
