@@ -50,10 +50,16 @@ namespace KBpHdicoBD.Tests
             server = Start(password);
         }
 
-        private KBpHdico Connect()
+        private KBpHdico SetAppserver()
         {
             var client = new KBpHdico();
             client.Set_Appserver("localhost:" + port, Name);
+            return client;
+        }
+
+        private KBpHdico Connect()
+        {
+            var client = SetAppserver();
             object data;
             string error;
             Assert.Equal(0, client.ProgramLogin(new object[] { "admin", "secreto" }, out data, out error));
@@ -89,8 +95,7 @@ namespace KBpHdicoBD.Tests
         [Fact]
         public void ConnectsAndLogsIn()
         {
-            var client = new KBpHdico();
-            client.Set_Appserver("localhost:" + port, Name);
+            var client = SetAppserver();
             object data;
             string error;
             Assert.Equal(0, client.ProgramLogin(new object[] { "admin", "secreto" }, out data, out error));
@@ -101,8 +106,7 @@ namespace KBpHdicoBD.Tests
         [Fact]
         public void LoginRefusedOrNotAnArray()
         {
-            var client = new KBpHdico();
-            client.Set_Appserver("localhost:" + port, Name);
+            var client = SetAppserver();
             object data;
             string error;
             Assert.Equal(1, client.ProgramLogin(new object[] { "admin", "otra" }, out data, out error));
@@ -113,8 +117,7 @@ namespace KBpHdicoBD.Tests
         [Fact]
         public void LoginWithTheServerGoneReturnsZero()
         {
-            var client = new KBpHdico();
-            client.Set_Appserver("localhost:" + port, Name);
+            var client = SetAppserver();
             Dispose();
             object data;
             string error;
@@ -236,8 +239,7 @@ namespace KBpHdicoBD.Tests
         [Fact]
         public void FailuresAreComErrors()
         {
-            var client = new KBpHdico();
-            client.Set_Appserver("localhost:" + port, Name);
+            var client = SetAppserver();
             Assert.Contains("no ha iniciado", Assert.Throws<COMException>(() => client.BuscarFechaServidor()).Message);
 
             client = Connect();
