@@ -110,9 +110,8 @@ namespace KBpHdicoBD
             }
             catch (TimeoutException ex)
             {
-                InicializaServer();
-                object AS_ApplyUpdates = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return (AS_ApplyUpdates == null) ? (DBNull.Value) : (AS_ApplyUpdates);
+                // The server may already have applied the delta, so it is not sent again.
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -204,7 +203,7 @@ namespace KBpHdicoBD
             }
             catch (CommunicationException ex)
             {
-                // Unlike AS_GetRecords and AS_ApplyUpdates, a timeout here is not retried. Only a
+                // Unlike AS_GetRecords, a timeout here is not retried. Only a
                 // communication failure triggers re-login.
                 InicializaServer();
                 return com.AS_DataRequest(ProviderName, objD);
@@ -569,14 +568,8 @@ namespace KBpHdicoBD
             }
             catch (TimeoutException ex)
             {
-                InicializaServer();
-                object[] pDataIn1 = (object[])pDataIN;
-                object[] pDataOUT1;
-
-                int EjecutarSQL = com.EjecutarSQL(pDataIn1, out pDataOUT1, out pStError);
-                pDataOUT = pDataOUT1;
-
-                return EjecutarSQL;
+                // The server may already have run the statement, so it is not sent again.
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

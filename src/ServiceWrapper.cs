@@ -23,7 +23,7 @@ namespace KactusDiscovery
             var binding = new NetTcpBinding(SecurityMode.None);
             var factory = new ChannelFactory<T>(binding, new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
             KnownTypesOperationBehavior.Apply(factory.Endpoint.Contract);
-            Channel = (T)new TransportErrorProxy(typeof(T), factory.CreateChannel(), binding.SendTimeout).GetTransparentProxy();
+            Channel = (T)new TransportErrorProxy(typeof(T), factory.CreateChannel()).GetTransparentProxy();
         }
 
         public T Channel { get; private set; }
@@ -38,13 +38,11 @@ namespace KactusDiscovery
     internal class TransportErrorProxy : RealProxy, IRemotingTypeInfo
     {
         private readonly object channel;
-        private readonly TimeSpan timeout;
         private bool faulted;
 
-        public TransportErrorProxy(Type type, object channel, TimeSpan timeout) : base(type)
+        public TransportErrorProxy(Type type, object channel) : base(type)
         {
             this.channel = channel;
-            this.timeout = timeout;
         }
 
         public string TypeName { get; set; }
@@ -70,7 +68,7 @@ namespace KactusDiscovery
             catch (TargetInvocationException ex)
             {
                 Exception error = ex.InnerException;
-                if (error is IOException || error is SocketException || (error is TimeoutException && DateTime.UtcNow - start < timeout))
+                if (error is IOException || error is SocketException || (error is TimeoutException && DateTime.UtcNow - start < ((IContextChannel)channel).OperationTimeout))
                 {
                     faulted = true;
                     error = new CommunicationException(error.Message, error);

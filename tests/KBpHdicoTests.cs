@@ -293,6 +293,32 @@ namespace KBpHdicoBD.Tests
         }
 
         [Fact]
+        public void TimedOutChangesAreNotSentAgain()
+        {
+            var client = Connect();
+            Sql(client, "CREATE TABLE numeros (n INTEGER)");
+            Sql(client, "WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x < 300) INSERT INTO numeros SELECT x FROM c");
+            Sql(client, "CREATE TABLE lentos (n INTEGER)");
+            // Each insert keeps the server busy for about a second, longer than the clients' timeout below.
+            Sql(client, "CREATE TRIGGER lento AFTER INSERT ON lentos BEGIN SELECT sum(a.n + b.n + c.n) FROM numeros a, numeros b, numeros c; END");
+            FieldInfo com = typeof(KBpHdico).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
+            var clients = new[] { Connect(), Connect() };
+            foreach (KBpHdico slow in clients)
+            {
+                ((IContextChannel)com.GetValue(slow)).OperationTimeout = TimeSpan.FromMilliseconds(300);
+            }
+
+            object data;
+            string error;
+            Assert.Contains(Inactivity, Assert.Throws<COMException>(() => clients[0].EjecutarSQL(new object[] { "INSERT INTO lentos VALUES (1)" }, out data, out error)).Message);
+            Assert.Single(Sql(client, "SELECT n FROM lentos"));
+            int errors;
+            object ownerData = null;
+            Assert.Contains(Inactivity, Assert.Throws<COMException>(() => clients[1].AS_ApplyUpdates("lentos", new object[] { new object[] { 2 } }, -1, out errors, ref ownerData)).Message);
+            Assert.Equal(2, Sql(client, "SELECT n FROM lentos").Length);
+        }
+
+        [Fact]
         public void DisposeClosesTheChannelOrAbortsAFaultedOne()
         {
             FieldInfo com = typeof(KBpHdico).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
