@@ -81,8 +81,12 @@ namespace KBpHdicoBD
             g_valueA = valueA;
             g_valueB = valueB;
 
-            // Each call creates a new channel from the two values. The previous channel is not
-            // closed here.
+            // Each call creates a new channel from the two values. The previous channel is aborted,
+            // which releases its session and socket.
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             var host = new KactusDiscovery.ServiceWrapper<IAppServerWcf>(valueA, valueB);
             com = host.Channel;
         }
@@ -583,7 +587,8 @@ namespace KBpHdicoBD
 
         /// <summary>
         /// A faulted channel cannot be closed cleanly, so it is aborted. Otherwise Close lets the
-        /// session end normally.
+        /// session end normally, and a Close that fails, as when the server can't be reached, is
+        /// followed by Abort.
         /// </summary>
         public void Dispose()
         {
@@ -595,7 +600,14 @@ namespace KBpHdicoBD
                 }
                 else
                 {
-                    ((IClientChannel)com).Close();
+                    try
+                    {
+                        ((IClientChannel)com).Close();
+                    }
+                    catch (Exception)
+                    {
+                        ((IClientChannel)com).Abort();
+                    }
                 }
             }
         }
