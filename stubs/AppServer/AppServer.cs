@@ -28,6 +28,9 @@ namespace AppServerStub
             user = args[2];
             password = args[3];
             db.Open();
+            // Mono's WCF holds a pool thread on each open session and adds pool threads slowly, so
+            // without these each new connection waits for a thread.
+            ThreadPool.SetMinThreads(64, 64);
             var host = new ServiceHost(typeof(AppServer));
             var endpoint = host.AddServiceEndpoint(typeof(IAppServerWcf), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + args[0] + "/" + args[1]);
             KnownTypesOperationBehavior.Apply(endpoint.Contract);
