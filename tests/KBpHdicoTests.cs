@@ -18,6 +18,7 @@ namespace KBpHdicoBD.Tests
     {
         private const string Name = "KBpHdico";
         private const string Inactivity = "El tiempo de inactividad ha sido superado";
+        private static readonly FieldInfo com = typeof(KBpHdico).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
         private readonly int port;
         private Process server;
 
@@ -304,7 +305,6 @@ namespace KBpHdicoBD.Tests
             Sql(client, "CREATE TABLE lentos (n INTEGER)");
             // Each insert keeps the server busy for about a second, longer than the clients' timeout below.
             Sql(client, "CREATE TRIGGER lento AFTER INSERT ON lentos BEGIN SELECT sum(a.n + b.n + c.n) FROM numeros a, numeros b, numeros c; END");
-            FieldInfo com = typeof(KBpHdico).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
             var clients = new[] { Connect(), Connect() };
             foreach (KBpHdico slow in clients)
             {
@@ -324,7 +324,6 @@ namespace KBpHdicoBD.Tests
         [Fact]
         public void DisposeClosesTheChannelOrAbortsAFaultedOne()
         {
-            FieldInfo com = typeof(KBpHdico).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
             var client = Connect();
             client.Dispose();
             Assert.Equal(CommunicationState.Closed, ((IClientChannel)com.GetValue(client)).State);
