@@ -16,7 +16,7 @@ namespace KBpHdicoBD
     [ComVisible(true)]
     public interface IKBpHdico
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string address, string service);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -47,8 +47,8 @@ namespace KBpHdicoBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_address;
+        private string g_service;
 
         public KBpHdico()
         {
@@ -62,7 +62,7 @@ namespace KBpHdicoBD
         private void InicializaServer()
         {
             // Replaces the channel field, so the retried call below runs on a new channel.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_address, g_service);
             // ProgramLogin returns 0 with the message on a communication failure or timeout. Only
             // a result of 1 is raised here, so a failed transport during re-login is left to
             // surface on the retried call.
@@ -76,10 +76,10 @@ namespace KBpHdicoBD
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string address, string service)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_address = address;
+            g_service = service;
 
             // Each call creates a new channel from the two values. The previous channel is aborted,
             // which releases its session and socket.
@@ -87,7 +87,7 @@ namespace KBpHdicoBD
             {
                 ((IClientChannel)com).Abort();
             }
-            var host = new KactusDiscovery.ServiceWrapper<IAppServerWcf>(valueA, valueB);
+            var host = new KactusDiscovery.ServiceWrapper<IAppServerWcf>(address, service);
             com = host.Channel;
         }
 

@@ -13,15 +13,15 @@ namespace KactusDiscovery
     using System.ServiceModel.Description;
 
     /// <summary>
-    /// Opens a channel of contract T to the service valueB on the application server at valueA
+    /// Opens a channel of contract T to the named service on the application server at address
     /// (host:port), over net.tcp without security.
     /// </summary>
     public class ServiceWrapper<T>
     {
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string address, string service)
         {
             var binding = new NetTcpBinding(SecurityMode.None);
-            var factory = new ChannelFactory<T>(binding, new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
+            var factory = new ChannelFactory<T>(binding, new EndpointAddress("net.tcp://" + address + "/" + service));
             KnownTypesOperationBehavior.Apply(factory.Endpoint.Contract);
             Channel = (T)new TransportErrorProxy(typeof(T), factory.CreateChannel()).GetTransparentProxy();
         }
