@@ -135,27 +135,27 @@ namespace KBpHdicoBD
             {
                 Params = "";
             }            
-            object[] Params3;
+            object[] paramsArray;
             
             // The contract needs object[]. Any non-array value is wrapped, for example "" becomes
             // { "" }.
             if (Params is object[] && !(Params is DBNull))
             {
-                Params3 = (object[])Params;
+                paramsArray = (object[])Params;
             }
             else
             {
-                Params3 = new object[1];
-                Params3[0] = Params;                     
+                paramsArray = new object[1];
+                paramsArray[0] = Params;                     
             }
 
             try
             {
-                object AS_GetRecords = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Params3, ref OwnerData);
+                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 // Params is reset to an empty string on return. Whatever the server wrote back
-                // into Params3 is not passed to the client.
+                // into paramsArray is not passed to the client.
                 Params = "";
-                return AS_GetRecords;
+                return result;
             }
             catch (FaultException ex)
             {
@@ -164,16 +164,16 @@ namespace KBpHdicoBD
             catch (CommunicationException ex)
             {
                 InicializaServer();
-                object AS_GetRecords = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Params3, ref OwnerData);
+                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 Params = "";
-                return AS_GetRecords;
+                return result;
             }
             catch (TimeoutException ex)
             {
                 InicializaServer();
-                object AS_GetRecords = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Params3, ref OwnerData);
+                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 Params = "";
-                return AS_GetRecords;
+                return result;
             }
             catch (Exception ex)
             {
@@ -338,10 +338,10 @@ namespace KBpHdicoBD
                 object[] p_data_in1 = (object[])p_data_in;
                 object[] p_data_out1;
 
-                int ProgramLogin = com.ProgramLogin(p_data_in1, out p_data_out1, out p_txtError);
+                int result = com.ProgramLogin(p_data_in1, out p_data_out1, out p_txtError);
                 p_data_out = p_data_out1;
 
-                return ProgramLogin;
+                return result;
             }
             catch (FaultException ex)
             {
@@ -386,9 +386,9 @@ namespace KBpHdicoBD
 
                 object[] p_data_out1;
 
-                int ProgramLogin = com.Generic(p_data_in1, out p_data_out1);
+                int result = com.Generic(p_data_in1, out p_data_out1);
                 pDataOUT = p_data_out1;
-                return ProgramLogin;
+                return result;
             }
             catch (FaultException ex)
             {
@@ -548,10 +548,10 @@ namespace KBpHdicoBD
                 object[] pDataIn1 = (object[])pDataIN;
                 object[] pDataOUT1;
       
-                int EjecutarSQL = com.EjecutarSQL(pDataIn1, out pDataOUT1, out pStError);
+                int result = com.EjecutarSQL(pDataIn1, out pDataOUT1, out pStError);
                 pDataOUT = pDataOUT1;
 
-                return EjecutarSQL;
+                return result;
             }
             catch (FaultException ex)
             {
@@ -565,10 +565,10 @@ namespace KBpHdicoBD
                 object[] pDataIn1 = (object[])pDataIN;
                 object[] pDataOUT1;
 
-                int EjecutarSQL = com.EjecutarSQL(pDataIn1, out pDataOUT1, out pStError);
+                int result = com.EjecutarSQL(pDataIn1, out pDataOUT1, out pStError);
                 pDataOUT = pDataOUT1;
 
-                return EjecutarSQL;
+                return result;
             }
             catch (TimeoutException ex)
             {
