@@ -1,10 +1,8 @@
 namespace KBpHdicoBD
 {
     using System;
-    using System.CodeDom.Compiler;
     using System.Runtime.InteropServices;
     using System.ServiceModel;
-    using System.ServiceModel.Channels;
     using KBpHdicoBD.ServiceReference;
     using KactusDiscovery;
 
@@ -87,18 +85,16 @@ namespace KBpHdicoBD
             {
                 ((IClientChannel)com).Abort();
             }
-            var host = new KactusDiscovery.ServiceWrapper<IAppServerWcf>(address, service);
-            com = host.Channel;
+            com = new ServiceWrapper<IAppServerWcf>(address, service).Channel;
         }
 
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
             try
             {
-                object AS_ApplyUpdates = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result goes back as DBNull, because the client expects a variant value
                 // rather than nothing.
-                return (AS_ApplyUpdates == null) ? (DBNull.Value) : (AS_ApplyUpdates);
+                return com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData) ?? DBNull.Value;
             }
             catch (FaultException ex)
             {
@@ -109,8 +105,7 @@ namespace KBpHdicoBD
                 // Reconnects and retries once. A second failure is not caught here, so it leaves
                 // this method without the COMException wrapping.
                 InicializaServer();
-                object AS_ApplyUpdates = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return (AS_ApplyUpdates == null) ? (DBNull.Value) : (AS_ApplyUpdates);
+                return com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData) ?? DBNull.Value;
             }
             catch (TimeoutException ex)
             {
@@ -139,7 +134,7 @@ namespace KBpHdicoBD
             
             // The contract needs object[]. Any non-array value is wrapped, for example "" becomes
             // { "" }.
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
             {
                 paramsArray = (object[])Params;
             }
@@ -494,9 +489,7 @@ namespace KBpHdicoBD
             {
                 object[] pDataIn1 = (object[])pDataIN;
 
-                int GenerarRMT = com.GenerarRMT(pDataIn1);
-
-                return GenerarRMT;
+                return com.GenerarRMT(pDataIn1);
             }
             catch (FaultException ex)
             {
